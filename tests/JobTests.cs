@@ -132,8 +132,8 @@ public sealed class JobTests : IDisposable
         screen = Run("craft");
         Assert.Equal("Tabs: [Craft] Upgrade FILTER", screen[0]);
         Assert.Null(Line(screen, "Filters"));
-        Assert.False(host.Gui.InCraftTab() && host.Gui.InUpradeTab());
         Assert.Equal("Tabs: Craft [Upgrade] FILTER", Run("upgrade")[0]);
+        Assert.False(host.Gui.InCraftTab());
         Assert.Equal("Tabs: Craft [Upgrade]", Run("set ShowFilterTab=false")[0]);
 
         Assert.DoesNotContain("FILTER", StartIn(["item KnifeFlint type=OneHandedWeapon skill=Knives", "recipe KnifeFlint"])[0]);

@@ -47,7 +47,7 @@ public class BiomeTiersTests
     }
 
     [Fact]
-    public void ACycleIsCutAndOnlyTheOuterAnswerIsRemembered()
+    public void ACycleIsCutAtTheItemBeingWorkedOut()
     {
         BiomeTiers tiers = new();
         tiers.Add("A", new Way(null, false, "B"));
