@@ -79,7 +79,6 @@ namespace UnityEngine
         private GameObject() { }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -154,9 +153,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class Transform : Component
     {
@@ -261,7 +258,6 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(float scale, Vector2 v) => new Vector2(scale * v.x, scale * v.y);
-        public static Vector2 operator *(Vector2 v, float scale) => scale * v;
 
         public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
