@@ -213,9 +213,9 @@ namespace UnityEngine
         {
             get
             {
-                Vector2 outer = parent is RectTransform owner ? new Vector2(owner.rect.width, owner.rect.height) : Vector2.zero;
-                float width = sizeDelta.x + (anchorMax.x - anchorMin.x) * outer.x;
-                float height = sizeDelta.y + (anchorMax.y - anchorMin.y) * outer.y;
+                Rect outer = parent is RectTransform owner ? owner.rect : default;
+                float width = sizeDelta.x + (anchorMax.x - anchorMin.x) * outer.width;
+                float height = sizeDelta.y + (anchorMax.y - anchorMin.y) * outer.height;
                 return new Rect(-pivot.x * width, -pivot.y * height, width, height);
             }
         }
