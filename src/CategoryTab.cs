@@ -184,7 +184,9 @@ namespace CraftingTiers
     //Chooses the filter tab, activates the panel's UI group the way the game's tabs do, and redraws the list.
     internal static void Open()
     {
-      chosen = true;
+      // Showing is set at once, so the redraw's InCraftTab gathers the craft recipes, even when
+      // opened from the upgrade tab.
+      Showing = chosen = true;
       // This uses builtFor, so it needs Prepare to have run; the click listener on the built tab
       // is what normally calls it.
       SetGroupMethod?.Invoke(builtFor, new object[] { builtFor.m_uiGroups[3], true });

@@ -134,6 +134,10 @@ public sealed class JobTests : IDisposable
         Assert.Null(Line(screen, "Filters"));
         Assert.Equal("Tabs: Craft [Upgrade] FILTER", Run("upgrade")[0]);
         Assert.False(host.Gui.InCraftTab());
+        screen = Run("filter");
+        Assert.Equal("Filters: Weapons | All *Weapons Armor Food Other Swords Axes Knives", Line(screen, "Filters"));
+        Assert.Equal(["SwordIron", "AxeBronze", "KnifeFlint"], Rows(screen));
+        Run("upgrade");
         Assert.Equal("Tabs: Craft [Upgrade]", Run("set ShowFilterTab=false")[0]);
 
         Assert.DoesNotContain("FILTER", StartIn(["item KnifeFlint type=OneHandedWeapon skill=Knives", "recipe KnifeFlint"])[0]);
@@ -143,10 +147,10 @@ public sealed class JobTests : IDisposable
     public void TheGamepadOpensTheFilterAndStepsAroundIt()
     {
         Start("press JoyTabRight");
-        Assert.Equal("Tabs: Craft Upgrade [FILTER]", Run("press JoyTabRight")[0]);
-        Assert.StartsWith("Filters: Armor |", Line(Run("press JoyDPadLeft"), "Filters"));
-        Run("press JoyDPadRight");
-        Run("press JoyDPadRight");
+        List<string> screen = Run("press JoyTabRight");
+        Assert.Equal("Tabs: Craft Upgrade [FILTER]", screen[0]);
+        Assert.Equal(10, Rows(screen).Length);
+        Assert.StartsWith("Filters: Other |", Line(Run("press JoyDPadLeft"), "Filters"));
         Assert.StartsWith("Filters: All |", Line(Run("press JoyDPadRight"), "Filters"));
         Run("press JoyDPadRight");
         Assert.StartsWith("Filters: Weapons · Knives |", Line(Run("press JoyLStickLeft"), "Filters"));
