@@ -160,8 +160,8 @@ namespace CraftingTiers
         }
 
         /// <summary>
-        /// The earliest biome among the ways of making the item. Unknown while its own ways are still being
-        /// worked out.
+        /// The earliest biome among the ways of making the item. Later than any biome (int.MaxValue) while its
+        /// own ways are still being worked out, so no way that needs it can be the earliest.
         /// </summary>
         public int TierOf(string item)
         {
@@ -171,8 +171,10 @@ namespace CraftingTiers
             // Molds count as the last biome.
             if (item.StartsWith("Mold", StringComparison.Ordinal)) return Biomes.Length - 1;
 
-            // An item with no way of making it, or one already being worked out, is unknown.
-            if (!ways.TryGetValue(item, out List<Way> list) || !working.Add(item)) return Unknown;
+            // An item with no way of making it is unknown; one already being worked out can't come
+            // before itself.
+            if (!ways.TryGetValue(item, out List<Way> list)) return Unknown;
+            if (!working.Add(item)) return int.MaxValue;
 
             // Ways that come out Unknown are skipped; an item whose ways are all unknown is itself
             // Unknown.
@@ -187,8 +189,10 @@ namespace CraftingTiers
             // to itself must not be remembered with what the cut loop gave.
             working.Remove(item);
             // Example: A is made from B, and B from A or from Wood. Resolving A puts A in working;
-            // B's way through A comes back Unknown, its Wood way gives 0, so B is 0 but is not
-            // stored because A is still in working. A then takes 0 and is stored.
+            // B's way through A comes back int.MaxValue, its Wood way gives 0, so B is 0 but is not
+            // stored because A is still in working. A then takes 0 and is stored. An item whose ways
+            // all come back round to itself is unknown.
+            if (working.Count == 0 && tier == int.MaxValue) tier = Unknown;
             if (working.Count == 0) known[item] = tier;
             return tier;
         }

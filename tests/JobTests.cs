@@ -95,6 +95,13 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void ARecipeMadeBackFromItsOwnProductKeepsTheBiomeOfTheFirstWay()
+    {
+        List<string> screen = StartIn(World.Concat(["item IronNails", "recipe IronNails Iron:1", "recipe Iron IronNails:1 Wood:1"]));
+        Assert.Equal(["QueensJam", "SwordIron", "IronNails", "Iron"], Rows(screen).Take(4));
+    }
+
+    [Fact]
     public void DividersNameEachBiomeWithItsTrophyOnlyWhenThereAreSeveral()
     {
         Assert.Equal(["== Swamp == [TrophyBonemass]", "== Black Forest == [TrophyTheElder]", "== Meadows == [TrophyEikthyr]", "== ? =="],

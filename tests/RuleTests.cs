@@ -53,8 +53,8 @@ public class BiomeTiersTests
         tiers.Add("A", new Way(null, false, "B"));
         tiers.Add("A", new Way(null, false, "Barley"));
         tiers.Add("B", new Way(null, false, "A", "SilverOre"));
-        Assert.Equal(3, tiers.TierOf("A"));
-        Assert.Equal(3, tiers.TierOf("B"));
+        Assert.Equal(4, tiers.TierOf("A"));
+        Assert.Equal(4, tiers.TierOf("B"));
     }
 }
 
