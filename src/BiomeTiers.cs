@@ -192,8 +192,7 @@ namespace CraftingTiers
             // B's way through A comes back int.MaxValue, its Wood way gives 0, so B is 0 but is not
             // stored because A is still in working. A then takes 0 and is stored. An item whose ways
             // all come back round to itself is unknown.
-            if (working.Count == 0 && tier == int.MaxValue) tier = Unknown;
-            if (working.Count == 0) known[item] = tier;
+            if (working.Count == 0) known[item] = tier = tier == int.MaxValue ? Unknown : tier;
             return tier;
         }
 
