@@ -110,7 +110,7 @@ internal static class TierList
             Recipe recipe = (Recipe)recipeProperty.GetValue(original[i]);
             int tier = BiomeSource.TierOf(recipe);
             // -1 means absent from the map; simplest first, these go last.
-            if (tier == -1 && !Plugin.HighestFirst.Value) tier = int.MaxValue;
+            if (tier == BiomeTiers.Unknown && !Plugin.HighestFirst.Value) tier = int.MaxValue;
             entries[i] = new TierEntry(tier, (bool)canCraftProperty.GetValue(original[i]), FoodValue(recipe));
         }
 
