@@ -286,8 +286,7 @@ namespace CraftingTiers
       listPosition = list.anchoredPosition;
       listSize = list.sizeDelta;
       // If the field is missing or isn't a float, the base size falls back to 0.
-      var base0 = BaseSizeField?.GetValue(gui);
-      baseSize = base0 is float f ? f : 0f;
+      baseSize = BaseSizeField?.GetValue(gui) is float f ? f : 0f;
 
       // The clone stays inactive until Apply decides whether it is visible.
       var clone = Object.Instantiate(gui.m_tabUpgrade.gameObject, gui.m_tabUpgrade.transform.parent, false);
