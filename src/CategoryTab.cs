@@ -206,11 +206,11 @@ namespace CraftingTiers
     //with the d-pad and the left stick while the filter shows.
     internal static void Gamepad(InventoryGui gui)
     {
-      var upgradeing = gui.InUpradeTab();
+      var upgrading = gui.InUpradeTab();
       var key = gui.m_tabUpgrade.GetComponent<UIGamePad>()?.m_zinputKey;
 
       //Only when the upgrade tab was already open at the last check, so the press that opens it doesn't open the filter as well.
-      if (upgradeing && upgradeBefore && tab && tab.gameObject.activeSelf && !string.IsNullOrEmpty(key) && ZInput.GetButtonDown(key))
+      if (upgrading && upgradeBefore && tab && tab.gameObject.activeSelf && !string.IsNullOrEmpty(key) && ZInput.GetButtonDown(key))
       {
         // Clears the press so it isn't read a second time.
         ZInput.ResetButtonStatus(key);
@@ -218,7 +218,7 @@ namespace CraftingTiers
       }
 
       // This is recorded after the check, so on the next call it holds this call's state.
-      upgradeBefore = upgradeing;
+      upgradeBefore = upgrading;
 
       if (!Showing || filter == null) return;
       // Each of these is -1, 0 or 1; pressing both directions cancels out.
@@ -508,15 +508,15 @@ namespace CraftingTiers
         return;
       }
 
-      var image2 = new GameObject("Icon", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
-      image2.transform.SetParent(rect, false);
-      image2.rectTransform.sizeDelta = new Vector2(IconSize, IconSize);
-      image2.sprite = icon;
-      image2.color = iconColor;
-      image2.preserveAspect = true;
+      var iconImage = new GameObject("Icon", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+      iconImage.transform.SetParent(rect, false);
+      iconImage.rectTransform.sizeDelta = new Vector2(IconSize, IconSize);
+      iconImage.sprite = icon;
+      iconImage.color = iconColor;
+      iconImage.preserveAspect = true;
 
       //The button takes the clicks, not its icon.
-      image2.raycastTarget = false;
+      iconImage.raycastTarget = false;
     }
 
     //A copy of the recipe list's name text, so the labels look like the list's.
